@@ -1,0 +1,6 @@
+namespace LookAtThis.Models;
+
+/// <summary>
+/// Contain is first, so default(DisplayMode) is Contain.
+/// </summary>
+public enum DisplayMode { Contain, FitWidth }
