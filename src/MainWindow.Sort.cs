@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -237,7 +238,7 @@ public partial class MainWindow
 
         // The wave plays only for undone moves that found tiles still on the grid.
         var wave = land && held.Count > 0 ? SortWave(held, held.Min()) : null;
-        foreach (var i in held) Rerealize(i, to: wave?.GetValueOrDefault(i));
+        foreach (var i in held) Rerealize(i, landAfter: wave?.GetValueOrDefault(i));
         if (fresh.Count > 0) CompactSort(fresh);
         RedecorateSort();
         UpdateSortCounter();

@@ -6,13 +6,9 @@ namespace LookAtThis.Models;
 /// <summary>
 /// Initial values are the defaults for a new install and for any setting absent when loaded.
 /// </summary>
-public class AppConfig
+public partial class AppConfig
 {
     public string Language { get; set; } = "";
-    public TransitionKind Transition { get; set; } = TransitionKind.Fade;
-    public HaloStrength Halo { get; set; } = HaloStrength.Medium;
-    public string LastFolder { get; set; } = "";
-    public List<string> Favourites { get; set; } = new();
     public bool CheckUpdates { get; set; } = true;
     public bool ShellRegistered { get; set; } = false;
     public double GalleryRowHeight { get; set; } = 180;
@@ -25,4 +21,3 @@ public class AppConfig
 /// None is first, so default(HaloStrength) means no halo.
 /// </summary>
 public enum HaloStrength { None, Subtle, Medium, Strong }
-public enum TransitionKind { None, Fade, Slide }

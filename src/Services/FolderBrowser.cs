@@ -142,3 +142,6 @@ public static class FolderBrowser
 
 /// <summary>One folder's own counts for the folders panel.</summary>
 public readonly record struct FolderTally(int Images, bool HasChildren);
+
+/// <summary>One folder as the folders panel lists it: where it is, and the name it shows under.</summary>
+public sealed record FolderEntry(string FullPath, string Name);

@@ -9,7 +9,7 @@ namespace LookAtThis.Services;
 /// centred on (0.5, 0.5). Anything that draws a glyph elsewhere must reuse these geometries
 /// rather than build its own, so the shapes cannot drift apart.
 /// </summary>
-internal static class Glyphs
+internal static partial class Glyphs
 {
     /// <summary>
     /// Each cached field is built on first read and reused after that.
@@ -55,14 +55,7 @@ internal static class Glyphs
     }
 
     private static Geometry? _menuPrinterBody;
-
-    /// <summary>The printer's body, framed together with its sheet so both layers line up.</summary>
-    public static Geometry MenuPrinterBody => _menuPrinterBody ??= FramedWith(PrinterBodyPaths, PrinterSheetPaths);
-
     private static Geometry? _menuPrinterSheet;
-
-    /// <summary>The printer's sheet, in the same frame as the body.</summary>
-    public static Geometry MenuPrinterSheet => _menuPrinterSheet ??= FramedWith(PrinterSheetPaths, PrinterBodyPaths);
 
     private static Geometry? _menuLink;
 
@@ -125,17 +118,6 @@ internal static class Glyphs
     public static Geometry MenuTrash => _menuTrash ??= Framed(null, TrashPaths);
 
     private static Geometry? _menuCompare;
-
-    /// <summary>Two halves of a page either side of a divider, centred on the divider.</summary>
-    public static Geometry MenuCompare => _menuCompare ??= Framed(213.333, ComparePaths);
-
-    private static Geometry Framed(double? centreX, string[] paths)
-    {
-        var group = new GeometryGroup { FillRule = FillRule.Nonzero };
-        foreach (var path in paths)
-            group.Children.Add(Geometry.Parse("F1 " + path));
-        return Fit(group, centreX);
-    }
 
     // Fits the paths in the frame of these paths and the rest together, so layered parts line up.
     private static Geometry FramedWith(string[] paths, string[] rest)

@@ -5,7 +5,7 @@ namespace LookAtThis.Services;
 /// <summary>
 /// The file formats the app recognises, kept in one place.
 /// </summary>
-public static class ImageFormats
+public static partial class ImageFormats
 {
     // The video formats.
     private static readonly HashSet<string> Videos = new(StringComparer.OrdinalIgnoreCase)
@@ -23,17 +23,10 @@ public static class ImageFormats
         }.Concat(Videos),
         StringComparer.OrdinalIgnoreCase);
 
-    // Everything that can be opened: the scanned formats plus icons.
-    private static readonly HashSet<string> Openable = new(
-        Scanned.Concat([".ico"]),
-        StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>Whether a path's extension is one of the scanned formats.</summary>
-    public static bool IsScanned(string path) => Scanned.Contains(Path.GetExtension(path));
-
-    /// <summary>Whether a file of this format can be opened.</summary>
-    public static bool IsOpenable(string path) => Openable.Contains(Path.GetExtension(path));
-
-    /// <summary>Whether the path's format is a video.</summary>
-    public static bool IsVideo(string? path) => path is not null && Videos.Contains(Path.GetExtension(path));
+    // The fields stay in this one file: static initializers of a partial class run in file order, and
+    // Openable needs Scanned.
+    /// <summary>
+    /// .ico can be opened when asked for directly but is not listed when a folder is scanned.
+    /// </summary>
+    private static readonly HashSet<string> Openable = new(Scanned.Concat([".ico"]), StringComparer.OrdinalIgnoreCase);
 }

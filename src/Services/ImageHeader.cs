@@ -11,7 +11,7 @@ namespace LookAtThis.Services;
 /// APP1 segment. When the header yields nothing valid, the file is probed by decoding. Results
 /// are cached by path and checked against the file's size and write time.
 /// </summary>
-public static class ImageHeader
+public static partial class ImageHeader
 {
     private const int Window = 4096;
     /// <summary>
@@ -149,12 +149,6 @@ public static class ImageHeader
     private static ImageInfo? Gif(ReadOnlySpan<byte> bytes) =>
         bytes is [0x47, 0x49, 0x46, ..] && bytes.Length >= 10
             ? new ImageInfo(bytes[6] | bytes[7] << 8, bytes[8] | bytes[9] << 8, 1)
-            : null;
-
-    // BMP: 'BM', then the BITMAPINFOHEADER's width and height as signed little-endian.
-    private static ImageInfo? Bmp(ReadOnlySpan<byte> bytes) =>
-        bytes is [0x42, 0x4D, ..] && bytes.Length >= 26
-            ? new ImageInfo(Math.Abs(Le32(bytes, 18)), Math.Abs(Le32(bytes, 22)), 1)
             : null;
 
     // WebP: 'RIFF' + size + 'WEBP', then the first chunk: VP8X carries the canvas in 24-bit

@@ -24,7 +24,7 @@ public static class VideoHeader
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024);
             info = extension is ".mkv" or ".webm" ? Ebml(stream) ?? default : Mp4(stream) ?? default;
             // A parse that finds a zero or missing width or height counts as a failed read.
-            return info.Width > 0 && info.Height > 0;
+            return info.StoredWidth > 0 && info.StoredHeight > 0;
         }
         catch
         {

@@ -21,7 +21,7 @@ namespace LookAtThis.Services;
 /// GPU-to-GPU into a Direct3D surface already scaled to the display cap, and only
 /// then read back once into the bitmap.
 /// </summary>
-public sealed class VideoPlayer : IDisposable
+public sealed partial class VideoPlayer : IDisposable
 {
     /// <summary>
     /// Forces every player muted regardless of its own setting.
@@ -67,53 +67,7 @@ public sealed class VideoPlayer : IDisposable
 
     private const int HaloWidth = 32;
     private static readonly TimeSpan HaloEvery = TimeSpan.FromSeconds(1.2);
-    private readonly Dispatcher _dispatcher;
-    private readonly MediaPlayer _player;
-    private readonly MediaPlaybackItem _item;
-    private readonly int _cap;
-    private IDirect3DDevice? _device;
-    private WinVideoFrame? _gpuFrame;
-    private WinVideoFrame? _cpuFrame;
-    private byte[] _pixels = Array.Empty<byte>();
-    private WriteableBitmap? _bitmap;
-    /// <summary>
-    /// Set to 1 while a frame is being copied; frames that arrive meanwhile are dropped rather than
-    /// queued, so the shared buffers are never filled by two copies at once.
-    /// </summary>
-    private int _busy;
-    private volatile bool _disposed;
-    private double _volume;
-    private bool _muted;
     private DateTime _lastHalo = DateTime.MinValue;
-
-    public VideoPlayer(string path, Dispatcher dispatcher, double volume, int cap)
-    {
-        _dispatcher = dispatcher;
-        // A cap below 320 is raised to 320, so the display surface is never narrower than that.
-        _cap = Math.Max(320, cap);
-        _volume = volume;
-        _player = new MediaPlayer
-        {
-            AutoPlay = false,
-            IsLoopingEnabled = true,
-            IsVideoFrameServerEnabled = true,
-            Volume = volume,
-            IsMuted = ForceMute
-        };
-        _player.MediaOpened += (_, _) => OnOpened();
-        // MediaFailed is raised off the UI thread, so the host is told on the dispatcher, and only
-        // while the player is still live.
-        _player.MediaFailed += (_, e) => _dispatcher.BeginInvoke(() =>
-        {
-            if (!_disposed)
-            {
-                Failed?.Invoke(($"{e.Error} {e.ErrorMessage}").Trim());
-            }
-        });
-        _player.VideoFrameAvailable += (_, _) => OnFrame();
-        _item = new MediaPlaybackItem(MediaSource.CreateFromUri(new Uri(path)));
-        _player.Source = _item;
-    }
 
     public void Play()
     {
@@ -156,16 +110,6 @@ public sealed class VideoPlayer : IDisposable
     public void SeekFraction(double fraction) =>
         Seek(TimeSpan.FromTicks((long)(Duration.Ticks * Math.Clamp(fraction, 0, 1))));
 
-    public double Volume
-    {
-        get => _volume;
-        set
-        {
-            _volume = Math.Clamp(value, 0, 1);
-            if (!_disposed) _player.Volume = _volume;
-        }
-    }
-
     public bool IsMuted
     {
         get => _muted;
@@ -177,115 +121,6 @@ public sealed class VideoPlayer : IDisposable
             if (!_disposed) _player.IsMuted = value || ForceMute;
         }
     }
-
-    /// <summary>
-    /// Runs on the player's thread, so the surfaces are built here and the public properties are
-    /// published on the UI thread.
-    /// </summary>
-    private void OnOpened()
-    {
-        if (_disposed) return;
-        MediaPlaybackSession session = _player.PlaybackSession;
-        int width = (int)session.NaturalVideoWidth;
-        int height = (int)session.NaturalVideoHeight;
-        TimeSpan duration = session.NaturalDuration;
-        bool audio = _item.AudioTracks.Count > 0;
-
-        // Keep frames at display scale: cap the width before the CPU copy.
-        double scale = width > _cap ? (double)_cap / width : 1;
-        // The aspect ratio is kept and each side is at least 2 pixels, e.g. 3840x2160 with a cap
-        // of 1920 gives a scale of 0.5 and 1920x1080.
-        int w = Math.Max(2, (int)Math.Round(width * scale));
-        int h = Math.Max(2, (int)Math.Round(height * scale));
-        try
-        {
-            // The device is created once and reused, so a second MediaOpened event only rebuilds
-            // the frames.
-            _device ??= Direct3D.CreateDevice();
-            _gpuFrame = WinVideoFrame.CreateAsDirect3D11SurfaceBacked(
-                DirectXPixelFormat.B8G8R8A8UIntNormalized, w, h, _device);
-            _cpuFrame = new WinVideoFrame(BitmapPixelFormat.Bgra8, w, h, BitmapAlphaMode.Premultiplied);
-            // Pre-sized and reused for every copy.
-            _pixels = new byte[w * h * 4];
-        }
-        catch (Exception ex)
-        {
-            _dispatcher.BeginInvoke(() =>
-            {
-                if (!_disposed) Failed?.Invoke(ex.Message);
-            });
-            return;
-        }
-
-        _dispatcher.BeginInvoke(() =>
-        {
-            if (_disposed) return;
-            Width = width;
-            Height = height;
-            Duration = duration;
-            HasAudio = audio;
-            _bitmap = new WriteableBitmap(w, h, 96, 96, PixelFormats.Pbgra32, null);
-            // IsOpen is set last, so Play, Pause and Seek act only once Width, Height, Duration
-            // and the bitmap are in place.
-            IsOpen = true;
-            Opened?.Invoke();
-            if (IsPlaying) _player.Play();
-        });
-    }
-
-    /// <summary>
-    /// async void because it is an event handler; every exception must stay inside the catch below
-    /// or it would reach the process.
-    /// </summary>
-    private async void OnFrame()
-    {
-        if (_disposed || _gpuFrame is null || _cpuFrame is null || Interlocked.Exchange(ref _busy, 1) == 1)
-        {
-            return;
-        }
-        try
-        {
-            _player.CopyFrameToVideoSurface(_gpuFrame.Direct3DSurface);
-            await _gpuFrame.CopyToAsync(_cpuFrame);
-            // Dispose may have run during the await; the buffers are not touched after it.
-            if (_disposed) return;
-            _cpuFrame.SoftwareBitmap.CopyToBuffer(_pixels.AsBuffer());
-
-            // Sample the halo here on the frame's own (worker) thread, straight from
-            // the buffer that was just filled.
-            BitmapSource? halo = DateTime.UtcNow - _lastHalo >= HaloEvery ? Halo() : null;
-            if (halo is not null)
-            {
-                _lastHalo = DateTime.UtcNow;
-            }
-
-            // The copy is awaited so _busy stays set until WritePixels has read _pixels; the next
-            // frame cannot overwrite them while they are being displayed.
-            await _dispatcher.InvokeAsync(() =>
-            {
-                if (_disposed || _bitmap is null) return;
-                _bitmap.WritePixels(new Int32Rect(0, 0, _bitmap.PixelWidth, _bitmap.PixelHeight),
-                    _pixels, _bitmap.PixelWidth * 4, 0);
-                FramesShown++;
-                FrameShown?.Invoke(_bitmap);
-                if (halo is not null)
-                {
-                    HaloChanged?.Invoke(halo);
-                }
-            });
-        }
-        catch
-        {
-            // A dropped frame during teardown or a decode hiccup isn't worth surfacing.
-        }
-        finally
-        {
-            // Always cleared, even after a failure, or no later frame would ever be copied.
-            Interlocked.Exchange(ref _busy, 0);
-        }
-    }
-
-    internal int FramesShown { get; private set; }
 
     /// <summary>
     /// A HaloWidth-wide downscaled copy of the whole frame, keeping its aspect
@@ -388,25 +223,6 @@ public sealed class VideoPlayer : IDisposable
                 Marshal.Release(context);
                 Marshal.Release(device);
             }
-        }
-    }
-
-
-    public void Dispose()
-    {
-        if (_disposed) return;
-        // Set first, so in-flight frame callbacks and queued dispatcher work stop at their
-        // _disposed checks.
-        _disposed = true;
-        try
-        {
-            _player.Pause();
-            _player.Source = null;
-            _player.Dispose();
-        }
-        catch
-        {
-            // Teardown races against in-flight frames; nothing useful to surface.
         }
     }
 }

@@ -14,30 +14,10 @@ namespace LookAtThis.Services;
 /// A real video, played inline: its own MediaPlayer writes frames into a WriteableBitmap.
 /// WinRT MediaPlayer copies each frame through Direct3D 11 shared surfaces.
 /// </summary>
-public sealed class VideoPlayer : IDisposable
+public sealed partial class VideoPlayer : IDisposable
 {
-    public event Action? Opened;
-    public event Action<string>? Failed;
-    public event Action<WriteableBitmap>? FrameShown;
-    public event Action<BitmapSource>? HaloChanged;
     public event Action? Ended;
-
-    public bool IsOpen { get; private set; }
-    /// <summary>
-    /// Playing starts as true, so the video starts once opened unless Pause came first.
-    /// </summary>
-    public bool IsPlaying { get; private set; } = true;
-    public bool HasAudio { get; private set; }
     internal int FramesShown { get; private set; }
-    public int Width { get; private set; }
-    public int Height { get; private set; }
-    public TimeSpan Duration { get; private set; }
-
-    public TimeSpan Position => IsOpen && !_disposed ? _player.PlaybackSession.Position : TimeSpan.Zero;
-    public WriteableBitmap? Frame => _bitmap;
-
-    /// <summary>When set, every player stays muted.</summary>
-    internal static bool ForceMute { get; set; }
 
     readonly Dispatcher _dispatcher;
     readonly MediaPlayer _player;
@@ -91,44 +71,16 @@ public sealed class VideoPlayer : IDisposable
         _player.Source = _item;
     }
 
-    public void Play()
-    {
-        if (_disposed) return;
-        IsPlaying = true;
-        if (IsOpen) _player.Play();
-    }
-    public void Pause()
-    {
-        if (_disposed) return;
-        IsPlaying = false;
-        if (IsOpen) _player.Pause();
-    }
-    public void Toggle() { if (IsPlaying) Pause(); else Play(); }
-    public void Skip(TimeSpan by) => Seek(Position + by);
-    public void Seek(TimeSpan at)
-    {
-        if (!IsOpen || _disposed) return;
-        // clamp into [0, Duration] when a positive duration is known
-        var end = Duration > TimeSpan.Zero ? Duration : at;
-        _player.PlaybackSession.Position = at < TimeSpan.Zero ? TimeSpan.Zero : at > end ? end : at;
-    }
-    public void SeekFraction(double fraction) =>
-        Seek(TimeSpan.FromTicks((long)(Duration.Ticks * Math.Clamp(fraction, 0, 1))));
-
     public double Volume
     {
         get => _volume;
         // The clamped value is kept even after disposal, so the getter still answers.
         set { _volume = Math.Clamp(value, 0, 1); if (!_disposed) _player.Volume = _volume; }
     }
-    public bool IsMuted
-    {
-        get => _muted;
-        // ForceMute is read only here and in the constructor. Changing it later affects a player
-        // only when IsMuted is next set.
-        set { _muted = value; if (!_disposed) _player.IsMuted = value || ForceMute; }
-    }
-
+    /// <summary>
+    /// Runs on the player's thread, so the surfaces are built here and the public properties are
+    /// published on the UI thread.
+    /// </summary>
     void OnOpened()
     {
         if (_disposed) return;
@@ -169,6 +121,10 @@ public sealed class VideoPlayer : IDisposable
         });
     }
 
+    /// <summary>
+    /// async void because it is an event handler; every exception must stay inside the catch below
+    /// or it would reach the process.
+    /// </summary>
     async void OnFrame()
     {
         // Frames that arrive while a copy is in flight are dropped, not queued.
@@ -200,45 +156,6 @@ public sealed class VideoPlayer : IDisposable
         finally { if (_disposed) ReleaseGpu(); else Interlocked.Exchange(ref _busy, 0); }
     }
 
-    static readonly TimeSpan HaloEvery = TimeSpan.FromSeconds(1.2);
-    const int HaloWidth = 32;
-    DateTime _lastHalo = DateTime.MinValue;
-
-    /// <summary>Nearest-pixel downscale of the current frame to a small frozen thumbnail.</summary>
-    BitmapSource? Halo()
-    {
-        if (_cpuFrame is null) return null;
-        int width = _cpuFrame.SoftwareBitmap.PixelWidth, height = _cpuFrame.SoftwareBitmap.PixelHeight;
-        // The thumbnail is 32 pixels wide and keeps the aspect ratio. For example, a 1920×1080
-        // frame gives 18 rows.
-        var hw = Math.Max(1, (int)Math.Round(HaloWidth * (double)height / width));
-        var strip = new byte[hw * HaloWidth * 4];
-        for (int row = 0; row < hw; row++)
-        {
-            int y = Math.Min(height - 1, row * height / hw);
-            for (int col = 0; col < HaloWidth; col++)
-            {
-                int x = Math.Min(width - 1, col * width / HaloWidth);
-                // This assumes _pixels is tightly packed at the frame's width, as allocated in
-                // OnOpened.
-                Buffer.BlockCopy(_pixels, (y * width + x) * 4, strip, (row * HaloWidth + col) * 4, 4);
-            }
-        }
-        var snap = BitmapSource.Create(HaloWidth, hw, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, strip, HaloWidth * 4);
-        // Freezing lets a thumbnail made on a worker thread be used on the dispatcher thread.
-        snap.Freeze();
-        return snap;
-    }
-
-    public BitmapSource? Snapshot()
-    {
-        if (_bitmap is null) return null;
-        // The frozen clone does not change with later frames and can cross threads.
-        var snap = _bitmap.Clone();
-        snap.Freeze();
-        return snap;
-    }
-
     public void Dispose()
     {
         if (_disposed) return;
@@ -254,51 +171,5 @@ public sealed class VideoPlayer : IDisposable
     {
         try { _gpuFrame?.Dispose(); _cpuFrame?.Dispose(); _device?.Dispose(); } catch { }
         _gpuFrame = null; _cpuFrame = null; _device = null;
-    }
-
-    // A WinRT IDirect3DDevice built from a native Direct3D 11 device through two d3d11.dll exports.
-    static class Direct3D
-    {
-        const int HardwareDriver = 1;                     // D3D_DRIVER_TYPE_HARDWARE
-        const uint BgraSupport = 0x20;                    // required for the shared-surface copy paths
-        const uint SdkVersion = 7;                        // D3D11_SDK_VERSION
-        static readonly Guid DxgiDevice = new("54ec77fa-1377-44e6-8c32-88fd5f44c84c");   // IDXGIDevice
-
-        [System.Runtime.InteropServices.DllImport("d3d11.dll")]
-        static extern int D3D11CreateDevice(nint adapter, int driverType, nint software, uint flags,
-            nint featureLevels, uint featureLevelCount, uint sdkVersion,
-            out nint device, out int featureLevel, out nint context);
-
-        [System.Runtime.InteropServices.DllImport("d3d11.dll")]
-        static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
-
-        public static IDirect3DDevice CreateDevice()
-        {
-            // hardware driver on the default adapter
-            var hr = D3D11CreateDevice(0, HardwareDriver, 0, BgraSupport, 0, 0, SdkVersion, out var device, out _, out var context);
-            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hr);
-            try
-            {
-                // The WinRT device is built from the DXGI interface, so the native device is
-                // queried for it first.
-                hr = System.Runtime.InteropServices.Marshal.QueryInterface(device, DxgiDevice, out var dxgi);
-                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hr);
-                try
-                {
-                    hr = CreateDirect3D11DeviceFromDXGIDevice(dxgi, out var winrt);
-                    System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(hr);
-                    try { return WinRT.MarshalInterface<IDirect3DDevice>.FromAbi(winrt); }
-                    finally { System.Runtime.InteropServices.Marshal.Release(winrt); }  // FromAbi AddRefed its own hold
-                }
-                finally { System.Runtime.InteropServices.Marshal.Release(dxgi); }
-            }
-            finally
-            {
-                // The immediate context is never used. Both native references are dropped once the
-                // WinRT device holds its own.
-                System.Runtime.InteropServices.Marshal.Release(context);
-                System.Runtime.InteropServices.Marshal.Release(device);
-            }
-        }
     }
 }

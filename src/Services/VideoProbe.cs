@@ -6,7 +6,7 @@ using Windows.Storage.FileProperties;
 
 namespace LookAtThis.Services;
 
-public static class VideoProbe
+public static partial class VideoProbe
 {
     /// <summary>
     /// Keyed by path ignoring case. An entry is reused only while the file's size and last write
@@ -18,11 +18,6 @@ public static class VideoProbe
     // Cloud placeholder attributes:
     // RECALL_ON_DATA_ACCESS | RECALL_ON_OPEN | OFFLINE (reading the header would download the file)
     private const System.IO.FileAttributes Placeholder = (System.IO.FileAttributes)0x441000;
-
-    /// <summary>
-    /// When set, this replaces all probing, including the cache.
-    /// </summary>
-    internal static Func<string, ImageInfo>? Override { get; set; }
 
     public static ImageInfo Read(string path)
     {
@@ -53,7 +48,7 @@ public static class VideoProbe
         // Placeholder files skip the header read and go straight to the property system.
         if ((System.IO.File.GetAttributes(path) & Placeholder) == 0)
         {
-            if (VideoHeader.Read(path) is { IsValid: true } h)
+            if (VideoHeader.TryRead(path, out var h))
                 return h;
         }
         return ReadProperties(path);
