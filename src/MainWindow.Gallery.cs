@@ -86,6 +86,8 @@ public partial class MainWindow
         {
             if (generation != _galleryGeneration || !_galleryOpen || !read.IsCompletedSuccessfully) return;
             _galleryAspects = read.Result;
+            // The layer was only just made visible: its size must be known to lay the rows out.
+            GalleryLayer.UpdateLayout();
             RelayoutGallery(_gallerySelected, true, null);
             SelectGallery(_gallerySelected, true);
             if (_sorting) SortLaidOut();
@@ -390,8 +392,6 @@ public partial class MainWindow
     private void FlashGalleryCaption(string text, double seconds)
     {
         _captionTimer.Stop();
-        _captionTimer.Tick -= OnCaptionTimer;
-        _captionTimer.Tick += OnCaptionTimer;
         GalleryCaptionText.Text = text;
         _captionTimer.Interval = TimeSpan.FromSeconds(seconds);
         _captionTimer.Start();

@@ -36,6 +36,7 @@ public partial class MainWindow
         _series = series;
         _index = series.Start;
         _legendTimer.Tick += (_, _) => { _legendTimer.Stop(); UpdateLegend(); };
+        _captionTimer.Tick += OnCaptionTimer;
         Browser.FolderChosen += OnFolderChosen;
         Loaded += (_, _) => ShowCurrent();
     }

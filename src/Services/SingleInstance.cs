@@ -48,12 +48,9 @@ public static class SingleInstance
 
         async Task Serve()
         {
+            var server = Open();
             while (true)
             {
-                // Any number of instances, since a pipe still being read stays open beside the
-                // one waiting for the next launch.
-                var server = new NamedPipeServerStream(name, PipeDirection.In,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
                     await server.WaitForConnectionAsync(stop.Token).ConfigureAwait(false);
@@ -67,14 +64,22 @@ public static class SingleInstance
                 {
                     // A launch that hung up before it was taken: open anew for the next one.
                     server.Dispose();
+                    server = Open();
                     continue;
                 }
 
-                // Read on the side, so the next pipe opens at once: three files opened together
-                // are three launches arriving within milliseconds.
-                _ = Receive(server);
+                // The next pipe opens before this one is read, so there is always one waiting:
+                // three files opened together are three launches within milliseconds.
+                var taken = server;
+                server = Open();
+                _ = Receive(taken);
             }
         }
+
+        // Any number of instances, since a pipe still being read stays open beside the one
+        // waiting for the next launch.
+        NamedPipeServerStream Open() => new(name, PipeDirection.In,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
         async Task Receive(NamedPipeServerStream server)
         {
