@@ -18,7 +18,7 @@ public static class Thumbnails
     /// deadlock it.
     /// </summary>
     public static Task<BitmapSource?> GetAsync(string path, int size, CancellationToken token) =>
-        Task.Run(async () =>
+        Task.Run<BitmapSource?>(async () =>
         {
             try
             {
@@ -37,7 +37,7 @@ public static class Thumbnails
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 bitmap.EndInit();
                 bitmap.Freeze();
-                return (BitmapSource?)bitmap;
+                return bitmap;
             }
             catch
             {
