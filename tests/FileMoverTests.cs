@@ -6,11 +6,11 @@ namespace LookAtThis.Tests;
 
 public sealed class FileMoverTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("file-mover-").FullName;
+    private readonly TempFolder _temp = new();
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose() => _temp.Dispose();
 
-    private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+    private string Folder(string name) => _temp.Folder(name);
 
     private static string Write(string folder, string name, string text)
     {
@@ -45,7 +45,7 @@ public sealed class FileMoverTests : IDisposable
     {
         var cats = Folder("cats");
 
-        Assert.ThrowsAny<IOException>(() => FileMover.Move(Path.Combine(_root, "gone.jpg"), cats));
-        Assert.ThrowsAny<IOException>(() => FileMover.Move(Write(_root, "a.jpg", ""), Path.Combine(_root, "missing")));
+        Assert.ThrowsAny<IOException>(() => FileMover.Move(Path.Combine(_temp.Root, "gone.jpg"), cats));
+        Assert.ThrowsAny<IOException>(() => FileMover.Move(Write(_temp.Root, "a.jpg", ""), Path.Combine(_temp.Root, "missing")));
     }
 }

@@ -6,18 +6,13 @@ namespace LookAtThis.Tests;
 
 public sealed class SeriesBuilderTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("series-").FullName;
+    private readonly TempFolder _temp = new();
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose() => _temp.Dispose();
 
-    private string Touch(string name)
-    {
-        var path = Path.Combine(_folder, name);
-        File.WriteAllBytes(path, []);
-        return path;
-    }
+    private string Touch(string name) => _temp.File(name, []);
 
-    private string[] Names(Series series) => [.. series.Files.Select(f => Path.GetRelativePath(_folder, f))];
+    private string[] Names(Series series) => [.. series.Files.Select(f => Path.GetRelativePath(_temp.Root, f))];
 
     [Fact]
     public void One_file_gives_its_folders_pictures_starting_at_it_and_an_icon_stands_alone()
@@ -30,7 +25,7 @@ public sealed class SeriesBuilderTests : IDisposable
         var series = SeriesBuilder.Build([b]);
         Assert.Equal(["a.jpg", "b.png", "c.mp4"], Names(series));
         Assert.Equal(1, series.Start);
-        Assert.Equal(_folder, series.Folder);
+        Assert.Equal(_temp.Root, series.Folder);
 
         var alone = SeriesBuilder.Build([icon]);
         Assert.Equal([icon], alone.Files);
@@ -43,11 +38,11 @@ public sealed class SeriesBuilderTests : IDisposable
         Touch("b.jpg");
         Touch("a.gif");
 
-        var series = SeriesBuilder.Build([_folder]);
+        var series = SeriesBuilder.Build([_temp.Root]);
 
         Assert.Equal(["a.gif", "b.jpg"], Names(series));
         Assert.Equal(0, series.Start);
-        Assert.Equal(_folder, series.Folder);
+        Assert.Equal(_temp.Root, series.Folder);
     }
 
     [Fact]
@@ -59,18 +54,18 @@ public sealed class SeriesBuilderTests : IDisposable
         var notes = Touch("notes.txt");
         Touch("img3.jpg");
 
-        var series = SeriesBuilder.Build([img10, notes, img2, icon, Path.Combine(_folder, "gone.jpg")]);
+        var series = SeriesBuilder.Build([img10, notes, img2, icon, Path.Combine(_temp.Root, "gone.jpg")]);
 
         Assert.Equal(["icon.ico", "img2.jpg", "img10.jpg"], Names(series));
         Assert.Equal(0, series.Start);
-        Assert.Equal(_folder, series.Folder);
+        Assert.Equal(_temp.Root, series.Folder);
     }
 
     [Fact]
     public void Nothing_usable_gives_an_empty_series()
     {
         var notes = Touch("notes.txt");
-        string[][] cases = [[], [notes], [Path.Combine(_folder, "gone.jpg")], [notes, notes]];
+        string[][] cases = [[], [notes], [Path.Combine(_temp.Root, "gone.jpg")], [notes, notes]];
 
         foreach (var paths in cases)
         {
@@ -90,12 +85,12 @@ public sealed class SeriesBuilderTests : IDisposable
         Touch("notes.txt");
         // A leading dot hides a file on Linux; the attribute hides it on Windows.
         File.SetAttributes(Touch(".hidden.jpg"), FileAttributes.Hidden);
-        Directory.CreateDirectory(Path.Combine(_folder, "inner.jpg"));
-        File.WriteAllBytes(Path.Combine(_folder, "inner.jpg", "deep.jpg"), []);
+        Directory.CreateDirectory(Path.Combine(_temp.Root, "inner.jpg"));
+        File.WriteAllBytes(Path.Combine(_temp.Root, "inner.jpg", "deep.jpg"), []);
 
-        var images = SeriesBuilder.Images(_folder);
+        var images = SeriesBuilder.Images(_temp.Root);
 
-        Assert.Equal([Path.Combine(_folder, "img1.png"), Path.Combine(_folder, "IMG2.jpg"), Path.Combine(_folder, "img10.jpg")], images);
-        Assert.Empty(SeriesBuilder.Images(Path.Combine(_folder, "gone")));
+        Assert.Equal([Path.Combine(_temp.Root, "img1.png"), Path.Combine(_temp.Root, "IMG2.jpg"), Path.Combine(_temp.Root, "img10.jpg")], images);
+        Assert.Empty(SeriesBuilder.Images(Path.Combine(_temp.Root, "gone")));
     }
 }
