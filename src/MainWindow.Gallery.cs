@@ -262,8 +262,10 @@ public partial class MainWindow
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.94, 1, span) { BeginTime = begin, EasingFunction = ease });
             scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.94, 1, span) { BeginTime = begin, EasingFunction = ease });
         }
-        if (index == _gallerySelected)
-            GalleryCursor.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, span) { BeginTime = begin, EasingFunction = ease });
+        if (index != _gallerySelected) return;
+        // Hidden until its tile comes in; the animation then holds it at full opacity.
+        GalleryCursor.Opacity = 0;
+        GalleryCursor.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, span) { BeginTime = begin, EasingFunction = ease });
     }
 
     /// <summary>How long the tile at <paramref name="index"/> still waits for the wave: the wave
