@@ -85,11 +85,15 @@ public partial class MainWindow
         Task.Run(() => Aspects(list)).ContinueWith(read => Dispatcher.BeginInvoke(() =>
         {
             if (generation != _galleryGeneration || !_galleryOpen || !read.IsCompletedSuccessfully) return;
-            _galleryAspects = read.Result;
-            // The layer was only just made visible: its size must be known to lay the rows out.
-            GalleryLayer.UpdateLayout();
-            RelayoutGallery(_gallerySelected, true, null);
-            SelectGallery(_gallerySelected, true);
+            // A re-read or an undo of the sort that replaced the files meanwhile laid them out itself.
+            if (ReferenceEquals(list, _galleryFiles))
+            {
+                _galleryAspects = read.Result;
+                // The layer was only just made visible: its size must be known to lay the rows out.
+                GalleryLayer.UpdateLayout();
+                RelayoutGallery(_gallerySelected, true, null);
+                SelectGallery(_gallerySelected, true);
+            }
             if (_sorting) SortLaidOut();
             else UpdateGalleryCaption(_gallerySelected);
         }), TaskScheduler.Default);

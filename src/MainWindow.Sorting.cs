@@ -74,6 +74,12 @@ public partial class MainWindow
         if (_sort is { Peeking: true } parked && string.Equals(parked.Folder, _series.Folder, StringComparison.OrdinalIgnoreCase))
         {
             parked.Peeking = false;
+            // Back on another picture than the selection, the selection starts again from it.
+            if (!parked.Selected.Contains(IndexOf(parked.Files, focus ?? "")))
+            {
+                parked.Selected.Clear();
+                parked.Anchor = -1;
+            }
             _sorting = true;
             _sortLaidOut = false;
             OpenGallery(parked.Files, focus);

@@ -37,16 +37,20 @@ public partial class MainWindow
         _index = series.Start;
         _legendTimer.Tick += (_, _) => { _legendTimer.Stop(); UpdateLegend(); };
         _captionTimer.Tick += OnCaptionTimer;
+        // The picker grows when its preview opens: its rounded clip follows.
+        SortPicker.SizeChanged += (_, _) => ClipSortPicker();
+        // Shown again by a new launch, the window stays open after all.
+        IsVisibleChanged += (_, _) => { if (IsVisible) _closeWhenSettled = false; };
         Browser.FolderChosen += OnFolderChosen;
         Loaded += (_, _) => ShowCurrent();
     }
 
-    /// <summary>Takes the series of a finished selection. The same pictures again leave the user
-    /// where they are, so the window's own launch, which comes back as a batch, does not restart
+    /// <summary>Takes the series of a finished selection. The same picture of the same series
+    /// changes nothing, so the window's own launch, which comes back as a batch, does not restart
     /// a playing video.</summary>
     public void Adopt(Series series)
     {
-        if (series.Files.SequenceEqual(_series.Files, StringComparer.OrdinalIgnoreCase)) return;
+        if (series.Start == _index && series.Files.SequenceEqual(_series.Files, StringComparer.OrdinalIgnoreCase)) return;
         // The sort in progress is parked, as Enter would: its moves still land in it.
         if (_sorting) CloseGallery(false, true);
         _series = series;

@@ -37,14 +37,22 @@ public static class SortTargets
 
     public static SortSetup Load(string folder)
     {
-        var file = Path.Combine(folder, FileName);
-        if (!File.Exists(file))
+        string text;
+        try
+        {
+            text = File.ReadAllText(Path.Combine(folder, FileName));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // No file, or one that cannot be read (locked, forbidden): either way there is nothing
+            // to sort by. F4 reads it on the UI thread, where an exception would end the program.
             return new SortSetup(SortSetupStatus.Missing, 0, []);
+        }
 
         JsonElement root;
         try
         {
-            root = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(file));
+            root = JsonSerializer.Deserialize<JsonElement>(text);
         }
         catch (JsonException e)
         {
