@@ -92,7 +92,6 @@ public partial class MainWindow
                 // The layer was only just made visible: its size must be known to lay the rows out.
                 GalleryLayer.UpdateLayout();
                 RelayoutGallery(_gallerySelected, true, null);
-                SelectGallery(_gallerySelected, true);
             }
             if (_sorting) SortLaidOut();
             else UpdateGalleryCaption(_gallerySelected);
@@ -469,7 +468,6 @@ public partial class MainWindow
             ? _galleryTop + _galleryTiles[_gallerySelected].Y - _galleryScrollY
             : null;
         RelayoutGallery(_gallerySelected, false, anchor);
-        if (_sorting) RedecorateSort();
     }
 
     /// <summary>A click opens the picture in the viewer; in the sort it selects.</summary>

@@ -139,7 +139,6 @@ public partial class MainWindow
             _gif = new GifPlayer(path, Dispatcher);
             _gif.FrameShown += frame => ViewImage.Source = frame;
         }
-        UpdatePanel();
     }
 
     /// <summary>Stops the viewer's GIF and video, which also lets go of their files.</summary>
