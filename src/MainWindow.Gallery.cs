@@ -460,14 +460,20 @@ public partial class MainWindow
     }
 
     /// <summary>A new width lays the grid out again, keeping the cursor's tile where it was on
-    /// screen.</summary>
+    /// screen; a new height only realizes the tiles it brings into view. Either way the cursor's
+    /// tile is then scrolled into view.</summary>
     private void OnGallerySizeChanged(object sender, SizeChangedEventArgs e)
     {
-        if (!_galleryOpen || !e.WidthChanged && !e.HeightChanged) return;
-        double? anchor = _gallerySelected >= 0 && _gallerySelected < _galleryTiles.Count
-            ? _galleryTop + _galleryTiles[_gallerySelected].Y - _galleryScrollY
-            : null;
-        RelayoutGallery(_gallerySelected, false, anchor);
+        if (!_galleryOpen) return;
+        if (e.WidthChanged)
+        {
+            double? anchor = _gallerySelected >= 0 && _gallerySelected < _galleryTiles.Count
+                ? _galleryTop + _galleryTiles[_gallerySelected].Y - _galleryScrollY
+                : null;
+            RelayoutGallery(_gallerySelected, false, anchor);
+        }
+        else SetGalleryScroll(_galleryScrollY);
+        SelectGallery(_gallerySelected, true);
     }
 
     /// <summary>A click opens the picture in the viewer; in the sort it selects.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -100,7 +101,7 @@ public partial class MainWindow
 
     /// <summary>Leaves sort mode. Parked, the session keeps the grid's files, so F4 resumes it and
     /// moves still running land in it; otherwise it is dropped. Either way the series becomes what
-    /// is left of the grid, at the cursor.</summary>
+    /// is left of the grid, with the set-aside files a re-read left out of it, at the cursor.</summary>
     private void EndSort(bool park)
     {
         if (_sort is not { } s || !_sorting) return;
@@ -114,7 +115,9 @@ public partial class MainWindow
         s.Peeking = park;
         if (!park) _sort = null;
         string at = _gallerySelected >= 0 && _gallerySelected < _galleryFiles.Count ? _galleryFiles[_gallerySelected] : "";
-        var left = _galleryFiles.Where((_, i) => !s.Gone.ContainsKey(i)).ToList();
+        var left = _galleryFiles.Where((_, i) => !s.Gone.ContainsKey(i))
+            .Concat(s.AsidePaths.Where(p => File.Exists(p) && IndexOf(_galleryFiles, p) < 0))
+            .OrderBy(p => Path.GetFileName(p), NaturalSort.Instance).ToList();
         _series = new Series(left, Math.Max(0, IndexOf(left, at)), s.Folder);
         _index = _series.Start;
     }

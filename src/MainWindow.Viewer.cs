@@ -55,7 +55,8 @@ public partial class MainWindow
         if (_sorting) CloseGallery(false, true);
         _series = series;
         _index = series.Start;
-        if (_galleryOpen) OpenGallery(null, null);
+        // The gallery's cursor goes to the adopted picture, not the one it was on.
+        if (_galleryOpen) OpenGallery(null, CurrentPath);
         else ShowCurrent();
     }
 
@@ -160,6 +161,8 @@ public partial class MainWindow
         if (_config.SeriesLoops) next = (next % count + count) % count;
         if (next < 0 || next >= count || next == _index) return;
         _index = next;
+        // A notice about the picture left behind ends with it.
+        _legendTimer.Stop();
         ShowCurrent();
     }
 
@@ -167,6 +170,7 @@ public partial class MainWindow
     {
         if (index < 0 || index >= _series.Files.Count || index == _index) return;
         _index = index;
+        _legendTimer.Stop();
         ShowCurrent();
     }
 
@@ -189,9 +193,15 @@ public partial class MainWindow
             : LocalizationService.Get("str_Viewer_Empty");
     }
 
-    /// <summary>Shows a notice in the legend for a few seconds, then the legend comes back.</summary>
+    /// <summary>Shows a notice in the legend for a few seconds, then the legend comes back. While
+    /// the gallery covers the legend, the notice goes to the gallery's caption.</summary>
     private void FlashLegend(string text, double seconds)
     {
+        if (_galleryOpen)
+        {
+            FlashGalleryCaption(text, seconds);
+            return;
+        }
         _legendTimer.Stop();
         LegendText.Text = text;
         _legendTimer.Interval = TimeSpan.FromSeconds(seconds);
@@ -279,6 +289,8 @@ public partial class MainWindow
             e.Handled = HandleSortPickerKey(e.Key);
             return;
         }
+        // Ctrl or Shift alone only readies a combination, so the peek stays for Ctrl+Z or Shift+Down.
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift) return;
         e.Handled = true;
         if (_sorting) HandleSortKey(e.Key);
         else if (_galleryOpen) HandleGalleryKey(e.Key);

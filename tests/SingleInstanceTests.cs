@@ -18,7 +18,7 @@ public sealed class SingleInstanceTests : IDisposable
     }
 
     [Fact]
-    public void A_sent_path_reaches_the_listener_and_an_empty_send_arrives_as_null()
+    public void A_sent_path_reaches_the_listener_full_and_an_empty_send_arrives_as_null()
     {
         using var arrivals = new BlockingCollection<string?>();
         SingleInstance.Listen(arrivals.Add);
@@ -26,6 +26,11 @@ public sealed class SingleInstanceTests : IDisposable
         Assert.True(SingleInstance.SendToLiveInstance("/photos/été 2024/a b.jpg"));
         Assert.True(arrivals.TryTake(out var path, TimeSpan.FromSeconds(5)));
         Assert.Equal("/photos/été 2024/a b.jpg", path);
+
+        // A path typed relative to the launch's folder arrives made full from that folder.
+        Assert.True(SingleInstance.SendToLiveInstance("a b.jpg"));
+        Assert.True(arrivals.TryTake(out var relative, TimeSpan.FromSeconds(5)));
+        Assert.Equal(Path.Combine(Directory.GetCurrentDirectory(), "a b.jpg"), relative);
 
         Assert.True(SingleInstance.SendToLiveInstance(null));
         Assert.True(arrivals.TryTake(out var show, TimeSpan.FromSeconds(5)));

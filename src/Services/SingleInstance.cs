@@ -108,7 +108,8 @@ public static class SingleInstance
     }
 
     /// <summary>
-    /// Hands <paramref name="path"/> (null: "show the window") to the live instance. True when one
+    /// Hands <paramref name="path"/> (null: "show the window") to the live instance, made full from
+    /// this launch's working folder, since the live instance has a folder of its own. True when one
     /// took it; false after at most half a second when none listens, and the caller opens its own
     /// window.
     /// </summary>
@@ -118,7 +119,7 @@ public static class SingleInstance
         {
             using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
             client.Connect(ConnectTimeoutMs);
-            client.Write(Encoding.UTF8.GetBytes(path ?? ""));
+            client.Write(Encoding.UTF8.GetBytes(path is null ? "" : Path.GetFullPath(path)));
             return true;
         }
         catch (Exception exception) when (exception is TimeoutException or IOException)
