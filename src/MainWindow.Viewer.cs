@@ -159,17 +159,14 @@ public partial class MainWindow
         if (count == 0) return;
         int next = _index + delta;
         if (_config.SeriesLoops) next = (next % count + count) % count;
-        if (next < 0 || next >= count || next == _index) return;
-        _index = next;
-        // A notice about the picture left behind ends with it.
-        _legendTimer.Stop();
-        ShowCurrent();
+        Go(next);
     }
 
     private void Go(int index)
     {
         if (index < 0 || index >= _series.Files.Count || index == _index) return;
         _index = index;
+        // A notice about the picture left behind ends with it.
         _legendTimer.Stop();
         ShowCurrent();
     }
