@@ -257,6 +257,8 @@ public sealed class GifPlayer : IDisposable
             _position = index;
             _pending = index;
             Nudge();
+            // Paused or not, the timer polls until the frame is decoded, then shows it.
+            Retry();
         }
         if (IsPlaying)
         {

@@ -38,8 +38,10 @@ public static class ImageProbe
         {
             // DelayCreation with no cache lets the size and metadata be read without decoding any
             // pixels.
+            // The stream is closed on return, so the file is not held after.
+            using var stream = File.OpenRead(path);
             var decoder = BitmapDecoder.Create(
-                new Uri(path),
+                stream,
                 BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.DelayCreation,
                 BitmapCacheOption.None);
             // Returning default gives a 0×0 info, which IsValid reports as invalid.

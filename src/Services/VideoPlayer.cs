@@ -102,9 +102,9 @@ public sealed partial class VideoPlayer : IDisposable
             // BGRA uses 4 bytes per pixel with no row padding, matching the Pbgra32 bitmap's
             // stride of w*4.
             _pixels = new byte[w * h * 4];
-            // Dispose may land during allocation. If no frame holds _busy, the frames are freed
-            // here. Otherwise the frame's finally frees them.
-            if (_disposed && Interlocked.CompareExchange(ref _busy, 1, 0) == 0) { ReleaseGpu(); return; }   // dropped while allocating: don't leak
+            // Dispose may land during allocation, after its own release: the frames just made are
+            // freed here. No frame copy runs yet, since playback starts only once opened.
+            if (_disposed) { ReleaseGpu(); return; }   // dropped while allocating: don't leak
         }
         catch (Exception ex)
         { _dispatcher.BeginInvoke(() => { if (!_disposed) Failed?.Invoke(ex.Message); }); return; }
