@@ -131,7 +131,7 @@ public partial class MainWindow
                 // A page is the rows that fit, minus one. For example, an 800 px layer with 192 px
                 // rows gives 800 / 200 = 4, so 3 rows. Max(1) still moves one row when the layer
                 // is short or has no height yet.
-                var page = Math.Max(1, (int)(GalleryLayer.ActualHeight / (_config.GalleryRowHeight + 8)) - 1);
+                var page = Math.Max(1, (int)(GalleryLayer.ActualHeight / (_config.GalleryRowHeight + GalleryGap)) - 1);
                 MoveSortCursor(RowAvailable(_gallerySelected, (key == Key.PageUp ? -1 : 1) * page), m);
                 break;
             }
